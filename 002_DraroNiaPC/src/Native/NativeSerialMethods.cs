@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using DraroNia.Portable.ADT.Maybe;
 using DraroNia.Portable.ADT.Fallible;
-using DraroNia.Portable.Controller;
 using DraroNia.Portable.Extensions;
 using DraroNia.Portable.Log;
 using DraroNia.Portable.Properties;

@@ -24,7 +24,7 @@ namespace DraroNia.PC.ToolUpdate
 
 			"preamble".G();
 
-			controller.UpdateStatus(UpdateStatus.ReadingDevice);
+			controller.UpdateStatus(UpdateStatus.CollectingData);
 
 			var st = controller.Serial;
 

@@ -14,8 +14,8 @@ namespace DraroNia.PC.ToolUpdate
 {
     public static class UpdateStateExtensions
     {
-        private const string Server = "updates.example";
-        private const int Port = 80;
+        public static string Server { get; set; } = "updates.example";
+        public static int Port { get; set; } = 80;
 
         private static string Url { get { return string.Format("http://{0}:{1}/", Server, Port); } }
 

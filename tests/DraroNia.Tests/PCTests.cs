@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using DraroNia.PC;
+using DraroNia.PC.Native;
+using DraroNia.PC.ToolUpdate;
+using DraroNia.Portable.Log;
+using Xunit;
+using SerialController = DraroNia.PC.Serial.AppDomain.SerialController;
+
+namespace DraroNia.Tests
+{
+    public class TokenTests
+    {
+        [Fact]
+        public void StoredTokenIsRetrievedUntilCleared()
+        {
+            TokenUtils.Store("abc.def");
+            Assert.Equal("abc.def", TokenUtils.Retrieve().OrElse(() => null));
+
+            TokenUtils.Clear();
+            Assert.True(TokenUtils.Retrieve().IsFailure);
+        }
+    }
+
+    public class SerialNumberTests
+    {
+        [Theory]
+        [InlineData("SN: 1234567", "12345000067")]
+        [InlineData("SN: 1234567890", "12345067890")]
+        [InlineData("SN: 12345678901", "12345678901")]
+        [InlineData("SN: 123456", "123456")]
+        [InlineData("no serial here", null)]
+        public void SerialIsReadFromUltegraIdAndPaddedToEleven(string content, string expected)
+        {
+            // The unit is named as a drive root is: a name that resolves from the current folder,
+            // ending with a separator.
+            var parent = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")));
+            var previous = Environment.CurrentDirectory;
+            try
+            {
+                Environment.CurrentDirectory = parent.FullName;
+                Directory.CreateDirectory("unit");
+                File.WriteAllText(Path.Combine("unit", "ULTEGRA.ID"), content);
+
+                Assert.Equal(expected, NativeSerialMethods.GetSerialNumber(new DirectoryInfo("unit" + Path.DirectorySeparatorChar)));
+                File.Delete(Path.Combine("unit", "ULTEGRA.ID"));
+                Assert.Null(NativeSerialMethods.GetSerialNumber(new DirectoryInfo("unit" + Path.DirectorySeparatorChar)));
+            }
+            finally
+            {
+                Environment.CurrentDirectory = previous;
+                parent.Delete(true);
+            }
+        }
+    }
+
+    public class SerialDomainTests
+    {
+        [Fact]
+        public async Task PortsLiveInTheSerialDomainAndFailuresComeBackAsResults()
+        {
+            var port = "/dev/draronia-missing-" + Guid.NewGuid().ToString("N");
+
+            SerialController.SetReadTimeout(port, 1234);
+            Assert.Equal(1234, SerialController.GetReadTimeout(port).OrElse(() => -1));
+
+            var read = await SerialController.ReadAsync(port, new byte[4], 0, 4, CancellationToken.None);
+            Assert.True(read.IsFailure);
+            Assert.Contains(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "DraroNia.PC");
+        }
+    }
+
+    public class LoggingTests
+    {
+        [Fact]
+        public async Task CodedErrorShowsOneMessageAndOldLogsAreZippedOrDeleted()
+        {
+            var logdir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "DraroNia")).FullName;
+            var recent = Path.Combine(logdir, string.Format("{0:yyyyMMdd-HHmmss}.log", DateTime.Now.AddDays(-1)));
+            var old = Path.Combine(logdir, string.Format("{0:yyyyMMdd-HHmmss}.log.zip", DateTime.Now.AddDays(-8)));
+            File.WriteAllText(recent, "yesterday");
+            File.WriteAllText(old, "last month");
+
+            var messages = new List<string>();
+            PCLogging.SetupLogger("12345678901", (message, level) => messages.Add(message));
+
+            Assert.False(File.Exists(recent));
+            Assert.True(File.Exists(recent + ".zip"));
+            Assert.False(File.Exists(old));
+
+            await Logger.E(LogTag.Update, ErrorCode.SerialNotRead, "no serial {0}", 42);
+            Assert.Single(messages, ErrorCodeLocalization.Format(ErrorCode.SerialNotRead, "no serial 42"));
+        }
+    }
+
+    public class UpdateStatusTests
+    {
+        [Fact]
+        public void EveryStatusHasAText()
+        {
+            foreach (UpdateStatus status in Enum.GetValues(typeof(UpdateStatus)))
+            {
+                Assert.False(string.IsNullOrWhiteSpace(status.ToLocalizedString()));
+            }
+        }
+    }
+}
