@@ -150,7 +150,7 @@ namespace DraroNia.PC
 
 		private static void Logger_Logging(object sender, LogEventArgs e)
 		{
-			if (LogToFileFull)
+			if (LogToFileFull || LogToFileLight)
 			{
 				try
 				{
@@ -175,7 +175,7 @@ namespace DraroNia.PC
 
 		private static Task Logger_UserLogging(object sender, LogEventArgs e)
 		{
-			if (LogToFileFull)
+			if (LogToFileFull || LogToFileLight)
 			{
 				try
 				{

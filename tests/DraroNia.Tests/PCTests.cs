@@ -74,8 +74,16 @@ namespace DraroNia.Tests
         }
     }
 
+    [Collection("server")]
     public class LoggingTests
     {
+        private readonly StubServer server;
+
+        public LoggingTests(StubServer server)
+        {
+            this.server = server;
+        }
+
         [Fact]
         public async Task CodedErrorShowsOneMessageAndOldLogsAreZippedOrDeleted()
         {
@@ -94,6 +102,13 @@ namespace DraroNia.Tests
 
             await Logger.E(LogTag.Update, ErrorCode.SerialNotRead, "no serial {0}", 42);
             Assert.Single(messages, ErrorCodeLocalization.Format(ErrorCode.SerialNotRead, "no serial 42"));
+
+            // Info lines go to the light log, which Send log posts, also when the full log is off.
+            PCLogging.LogToFileFull = false;
+            Logger.I(LogTag.APP, "light line {0}", 7);
+            Thread.Sleep(300);
+            await PCLogging.SendLog("diagnostics", PCLogging.GetRequestData("12345678901"), new DraroNia.Portable.POD.ToolData("12345678901", "Disk884"));
+            Assert.Contains(server.Output, l => l != null && l.StartsWith("Log received") && l.Contains("diagnostics") && l.Contains("light line 7"));
         }
     }
 

@@ -135,13 +135,11 @@ namespace DraroNia.Tests
         }
 
         [Fact]
-        public async Task LogsAndExceptionsReachTheServer()
+        public async Task ExceptionsAreReportedToTheServer()
         {
-            await PCLogging.SendLog("diagnostics", PCLogging.GetRequestData("12345678901"), new ToolData("12345678901", "Disk884"));
             await PCLogging.HandleException(LogTag.Exception, PCLogging.GetRequestData(), new InvalidOperationException("boom"), e => e);
 
             for (var i = 0; i < 50 && !server.Output.Any(l => l != null && l.StartsWith("Exception report received") && l.Contains("boom")); i++) Thread.Sleep(100);
-            Assert.Contains(server.Output, l => l != null && l.StartsWith("Log received") && l.Contains("diagnostics") && l.Contains("12345678901"));
             Assert.Contains(server.Output, l => l != null && l.StartsWith("Exception report received") && l.Contains("boom"));
         }
     }

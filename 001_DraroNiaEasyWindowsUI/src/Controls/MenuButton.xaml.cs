@@ -1,4 +1,3 @@
-using DraroNia.Portable.ADT.Union;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;

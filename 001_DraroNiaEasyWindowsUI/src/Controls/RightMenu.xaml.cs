@@ -1,6 +1,5 @@
 using DraroNia.Easy.Windows.UI.Pages;
 using DraroNia.Portable.ADT.Maybe;
-using DraroNia.Portable.ADT.Union;
 using DraroNia.Portable.Log;
 using System;
 using System.Linq;

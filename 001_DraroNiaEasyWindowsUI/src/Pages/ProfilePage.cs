@@ -13,6 +13,7 @@ using DraroNia.Portable.POD;
 using DraroNia.Portable.Extensions;
 using DraroNia.PC;
 using DraroNia.Portable.Server;
+using DraroNia.Portable.UI.Controller;
 using DraroNia.Easy.Windows.UI.Controls;
 
 namespace DraroNia.Easy.Windows.UI.Pages {

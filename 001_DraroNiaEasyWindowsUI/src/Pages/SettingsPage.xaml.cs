@@ -95,7 +95,9 @@ namespace DraroNia.Easy.Windows.UI.Pages {
         }
 
         private void CheckUpdatesButton_Click(object sender, RoutedEventArgs e) {
-
+            var serials = TryGetDeviceRoot().Select(root => NativeSerialMethods.GetSerialNumber(root.RootDirectory)).ToList();
+            updateStatus.Content = serials.Count == 0 ? "No device connected" : string.Join(", ", serials);
+            updateStatus.Visibility = Visibility.Visible;
         }
 
         private async void InstallUpdatesButton_Click(object sender, RoutedEventArgs e) {
@@ -136,8 +138,8 @@ namespace DraroNia.Easy.Windows.UI.Pages {
                         Logger.D(LogTag.APP, ex);
                     } catch (Exception ex) {
                         Logger.D(LogTag.APP, ex);
-                        // Resets the status text and progress to idle at 0%.
-                        ControllerStatusUpdate(this, new StatusUpdateEventArgs(UpdateStatus.Idle, 0));
+                        // Shows the error status at 0%.
+                        ControllerStatusUpdate(this, new StatusUpdateEventArgs(UpdateStatus.Error, 0));
                     }
                 }
             } catch (TaskCanceledException) {
@@ -191,7 +193,7 @@ namespace DraroNia.Easy.Windows.UI.Pages {
                 Logger.D(LogTag.APP, ex);
             } catch (Exception ex) {
                 Logger.D(LogTag.APP, ex);
-                ControllerStatusUpdate(this, new StatusUpdateEventArgs(UpdateStatus.Idle, 0));
+                ControllerStatusUpdate(this, new StatusUpdateEventArgs(UpdateStatus.Error, 0));
             }
             return result;
         }

@@ -43,7 +43,7 @@ namespace DraroNia.Portable.Log
                 { "log", new JArray(logLines()) },
             };
             (await "logs".PostJSONRoundtrip(body, userData?.Lang, default, token))
-                .CaseAction((error, code) => Logger.E(LogTag.Server, code, "Log not sent: {0}", error), _ => Logger.I(LogTag.Server, "Log sent"));
+                .CaseAction((error, code) => Logger.E(LogTag.Server, code ?? ErrorCode.Unknown, "Log not sent: {0}", error), _ => Logger.I(LogTag.Server, "Log sent"));
         }
 
         /// <summary>
