@@ -96,7 +96,8 @@ app.MapGet("/users/token", (HttpContext context) =>
 app.MapGet("/users/myprofile", (HttpRequest request) =>
     Bearer(request) is JsonObject user ? Results.Json(Profile(user)) : Error(401, "Invalid token"));
 
-// Only the fields sent change; a new password needs the old one when the user gives it.
+// Only the fields sent change, and an empty password leaves the password as it is; a new password
+// needs the old one when the user gives it.
 app.MapPost("/users/myprofile", async (HttpRequest request) =>
 {
     if (Bearer(request) is not JsonObject user)
@@ -108,7 +109,8 @@ app.MapPost("/users/myprofile", async (HttpRequest request) =>
     {
         return Error(400, "The old password is wrong");
     }
-    foreach (var p in body.Where(p => p.Key != "OldPassword" && p.Key != "HasPassword" && p.Key != "Email").ToList())
+    foreach (var p in body.Where(p => p.Key != "OldPassword" && p.Key != "HasPassword" && p.Key != "Email"
+                                      && !(p.Key == "Password" && string.IsNullOrEmpty((string)p.Value))).ToList())
     {
         user[p.Key] = p.Value?.DeepClone();
     }
