@@ -70,7 +70,7 @@ namespace DraroNia.Tests
 
         private static async Task<FakeApplication> Register(string email)
         {
-            var user = new User { Email = email, Password = "secret123", FirstName = "Ada" };
+            var user = new User { Email = email, Password = "secret123", FirstName = "Ada", Company = "Acme" };
             var token = await "auth/local/register".PostJSONRoundtrip(user.ToJObject(), "en")
                 .SelectMany(_ => "users/token".GetRoundtrip("en"), (_, json) => json)
                 .SelectMany(json => json.TryGetToken(), (json, t) => t);
@@ -85,10 +85,12 @@ namespace DraroNia.Tests
             Assert.Equal("Ada", profile.FirstName);
             Assert.True(profile.HasPassword);
 
+            // Empty values are not sent: the password and the company stay as they are.
             profile.FirstName = "Ada L.";
+            profile.Company = "";
             profile.Password = "";
             var saved = await "users/myprofile".PostJSONRoundtrip(profile.ToJObject(), "en", CancellationToken.None, app.Token, true);
-            Assert.Equal("Ada L.", saved.Select(json => json.FromJToken<User>().FirstName).OrElse(() => null));
+            Assert.Equal("Ada L. Acme", saved.Select(json => json.FromJToken<User>()).Select(u => u.FirstName + " " + u.Company).OrElse(() => null));
 
             var login = new FakeApplication();
             var password = new FakeControl { Text = "secret123" };

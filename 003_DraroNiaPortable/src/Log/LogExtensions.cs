@@ -19,14 +19,15 @@ namespace DraroNia.Portable.Log
         public static async Task HandleException<T>(LogTag tag, T e, Func<T, Exception> extractor, Func<List<string>> logLines, RequestData requestData) where T : class
         {
             var exception = extractor(e);
-            await Logger.E(tag, exception);
+            // Not resumed on the caller's thread: an unhandled exception blocks it while this runs.
+            await Logger.E(tag, exception).ConfigureAwait(false);
             var body = new JObject
             {
                 { "request", requestData.ToJObject() },
                 { "exception", exception?.ToString() },
                 { "log", new JArray(logLines()) },
             };
-            (await "logs/exception".PostJSONRoundtrip(body, requestData?.Lang))
+            (await "logs/exception".PostJSONRoundtrip(body, requestData?.Lang).ConfigureAwait(false))
                 .CaseAction((error, code) => Logger.D(LogTag.Exception, "Exception report not sent: {0}", error), _ => { });
         }
 

@@ -29,7 +29,7 @@ namespace DraroNia.Portable.Server
             using (var request = NewRequest(HttpMethod.Post, url, lang, token))
             {
                 request.Content = new StringContent(body.ToString(Formatting.None), Encoding.UTF8, "application/json");
-                return (await SendAsync(request, cancel)).Select(text => string.IsNullOrWhiteSpace(text) ? JValue.CreateNull() : JToken.Parse(text));
+                return (await SendAsync(request, cancel).ConfigureAwait(false)).Select(text => string.IsNullOrWhiteSpace(text) ? JValue.CreateNull() : JToken.Parse(text));
             }
         }
 
@@ -38,7 +38,7 @@ namespace DraroNia.Portable.Server
         {
             using (var request = NewRequest(HttpMethod.Get, url, lang, token))
             {
-                return await SendAsync(request, cancel);
+                return await SendAsync(request, cancel).ConfigureAwait(false);
             }
         }
 
@@ -85,9 +85,9 @@ namespace DraroNia.Portable.Server
             try
             {
                 using (var client = HttpClientExtensions.CreateClient())
-                using (var response = await client.SendAsync(request, cancel))
+                using (var response = await client.SendAsync(request, cancel).ConfigureAwait(false))
                 {
-                    var text = await response.Content.ReadAsStringAsync();
+                    var text = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
                     if (response.IsSuccessStatusCode)
                     {
                         return text.Success();

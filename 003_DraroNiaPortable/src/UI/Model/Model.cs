@@ -27,7 +27,7 @@ namespace DraroNia.Portable.UI.Model
     public interface IApplication
     {
         /// <summary>
-        /// The two-letter code of the language the user chose.
+        /// The language the user chose, as a culture name ("en", "zh-Hans").
         /// </summary>
         string Lang { get; }
 
