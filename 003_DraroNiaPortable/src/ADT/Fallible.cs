@@ -68,12 +68,6 @@ namespace DraroNia.Portable.ADT.Fallible
             return (await selector(value)).Select(c => result(value, c));
         }
 
-        public async Task<Fallible<TResult>> SelectMany<TCollection, TResult>(Func<T, Task<Fallible<TCollection>>> selector, Func<T, TCollection, Fallible<TResult>> result)
-        {
-            if (failed) return new Fallible<TResult>(error, code);
-            return (await selector(value)).Select(c => result(value, c));
-        }
-
         /// <summary>
         /// A success whose value fails the predicate becomes a failure.
         /// </summary>
