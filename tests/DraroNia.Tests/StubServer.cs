@@ -115,9 +115,8 @@ namespace DraroNia.Tests
         public bool IsDefault => string.IsNullOrEmpty(Text);
         public bool? IsChecked { get; set; }
         public string Tag => null;
-        public bool Focused;
 
-        public void FocusText() => Focused = true;
+        public void FocusText() { }
         public void SetForegroundColor(byte a, byte r, byte g, byte b) { }
         public void SetBackgroundColor(byte a, byte r, byte g, byte b) { }
         public void RaiseClick() => Click(this, EventArgs.Empty);
