@@ -17,7 +17,7 @@ namespace DraroNia.Easy.Windows.UI {
     /// </summary>
     public sealed partial class MainWindow {
         /// <summary>
-        /// The pages that Back returns to; Home and Login start it anew.
+        /// The pages that Back returns to; Home, Login and the page after a finished sign-up start it anew.
         /// </summary>
         private readonly Stack<CrossPage> history = new Stack<CrossPage>();
         private bool updateStopped;
@@ -47,7 +47,8 @@ namespace DraroNia.Easy.Windows.UI {
             if (CurrentPage != null) {
                 history.Push(CurrentPage);
             }
-            if (page is MainPage || page is LoginPage) {
+            // A page that has emptied its Content (a finished sign-up) is done: Back does not return to it.
+            if (page is MainPage || page is LoginPage || CurrentPage?.Content == null) {
                 history.Clear();
             }
             Show(page);

@@ -45,6 +45,7 @@ namespace DraroNia.Tests
             Assert.Matches(@"^BI884\|12345678901\|\|\d+\|$", File.ReadAllText(Path.Combine(Path.GetTempPath(), "884prova.cks")));
             Assert.True(run.Item2);
             Assert.Contains(run.Item3, e => e.ErrorCode == ErrorCode.IOError && e.Message == Loc.Cannot_connect_to_the_cloning_tool);
+            Assert.DoesNotContain(UpdateStatus.UpdateCompleted, run.Item1);
         }
 
         [Fact]
@@ -81,6 +82,8 @@ namespace DraroNia.Tests
         public async Task RegisteredUsersProfileIsSavedWithoutTouchingAnUnsentPassword()
         {
             var app = await Register("ada@example.com");
+            var again = await "auth/local/register".PostJSONRoundtrip(new User { Email = "ada@example.com", Password = "x" }.ToJObject(), "en");
+            Assert.Equal(ErrorCode.FunctionArgRejected, again.Case((e, c) => c, _ => null));
             var profile = (await UserController.GetUserDataAsync(app)).OrElse(() => null);
             Assert.Equal("Ada", profile.FirstName);
             Assert.True(profile.HasPassword);

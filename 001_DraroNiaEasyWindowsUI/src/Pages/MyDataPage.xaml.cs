@@ -325,9 +325,9 @@ namespace DraroNia.Easy.Windows.UI.Pages
                         await profileData.Select(LoadDataFromUserObject).Case<Task>(
                         async (error, code) =>
                         {
-                            // A credential problem asks for re-authentication and stays on this
-                            // page. Any other error is logged and sends the user to Login.
-                            if (code == ErrorCode.CredentialProblem)
+                            // A credential problem (no token, or one the server refuses) asks for
+                            // re-authentication. Any other error is logged and sends the user to Login.
+                            if (code == ErrorCode.CredentialProblem || code == ErrorCode.UNAUTHENTICATED_CLIENT)
                             {
                                 App.Current.OnMainWindow(parent => parent.Reauthenticate());
                             }

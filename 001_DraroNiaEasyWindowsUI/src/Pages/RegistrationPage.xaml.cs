@@ -89,6 +89,8 @@ namespace DraroNia.Easy.Windows.UI.Pages
                         (error, codes) => Logger.E(LogTag.UI, codes, error),
                         success => App.Current.OnMainWindow(
                          async parent => {
+                             // Sign-up is done: closing the window from now on keeps the token.
+                             parent.Closing -= OnParentClosing;
                              Content = null; // This is done to unload the RegistrationPage
                              await App.Current.NavigateToAsync(NavigationPage.MyProfile);
                          }));

@@ -45,10 +45,9 @@ namespace DraroNia.PC.ToolUpdate {
 				try {
 					var archive = new ZipArchive(ms);
 					var entries = archive.Entries;
-					if(entries != null) {
-						await CopyEntries(controller, entries, token);
+					if(entries == null || await CopyEntries(controller, entries, token)) {
+						controller.UpdateStatus(UpdateStatus.UpdateCompleted);
 					}
-					controller.UpdateStatus(UpdateStatus.UpdateCompleted);
 				} catch(InvalidDataException) {
 					var res = Encoding.UTF8.GetString(stream);
 					Logger.D(LogTag.ToolUpdate, "Not a ZIP: {0}", res.ToChromaticString());
@@ -83,7 +82,7 @@ namespace DraroNia.PC.ToolUpdate {
 			}
 		}
 
-		private static async Task CopyEntries(UpdateController controller, IReadOnlyList<ZipArchiveEntry> entries, CancellationToken token) {
+		private static async Task<bool> CopyEntries(UpdateController controller, IReadOnlyList<ZipArchiveEntry> entries, CancellationToken token) {
 			if(entries == null) {
 				throw new ArgumentNullException("entries");
 			}
@@ -93,19 +92,21 @@ namespace DraroNia.PC.ToolUpdate {
 			var port = NativeSerialMethods.TryGetConnectionFromSerial(controller.Serial);
 			if(port == null) {
 				await controller.Fail(ErrorCode.IOError, Loc.Cannot_connect_to_the_cloning_tool);
-				return;
+				return false;
 			}
 			if(updateMethod == DeviceUpdateMethod.WithPK) {
 				if(!await SendPK(port, token)) {
 					await controller.Fail(ErrorCode.CommandFailed, @"Error in sending PK");
-					return;
+					return false;
 				}
 			}
 
 			for(var i = 0; i < entries.Count; i++) {
 				for(var tries = 5; tries >= 0; tries--) {
 					try {
-						await CopyEntry(controller, entries[i], i, entries.Count, token, updateMethod);
+						if(!await CopyEntry(controller, entries[i], i, entries.Count, token, updateMethod)) {
+							return false;
+						}
 					} catch(IOException ex) {
 						Logger.D(LogTag.ToolUpdate, ex);
 						controller.UpdateStatus(UpdateStatus.Error);
@@ -117,9 +118,10 @@ namespace DraroNia.PC.ToolUpdate {
 					break;
 				}
 			}
+			return true;
 		}
 
-		private static async Task CopyEntry(UpdateController controller, ZipArchiveEntry entry, int i, int count, CancellationToken token, DeviceUpdateMethod updateMethod) {
+		private static async Task<bool> CopyEntry(UpdateController controller, ZipArchiveEntry entry, int i, int count, CancellationToken token, DeviceUpdateMethod updateMethod) {
 			if(controller == null) {
 				throw new ArgumentNullException("controller");
 			}
@@ -139,7 +141,7 @@ namespace DraroNia.PC.ToolUpdate {
 				var rootDir = NativeSerialMethods.TryGetRootFromSerial(controller.Serial);
 				if(rootDir == null) {
 					await controller.Fail(ErrorCode.IOError, Loc.Cannot_connect_to_the_cloning_tool);
-					return;
+					return false;
 				}
 				await CopyFileToDevice(source, rootDir.FullName, token);
 				if(updateMethod == DeviceUpdateMethod.WithReboots || i == count - 1) {
@@ -154,6 +156,7 @@ namespace DraroNia.PC.ToolUpdate {
 				token.ThrowIfCancellationRequested();
 			}
 			await Task.Delay(500, token);
+			return true;
 		}
 
 		private static async Task<bool> SendPK(IPCConnection port, CancellationToken token) {

@@ -59,7 +59,8 @@ namespace DraroNia.Portable.Serial.Connections
         Ignore,
         Disk884,
         Disk884Mini,
-        KeyME,
+        // The 884 Mini, under the name the update's PK path uses.
+        KeyME = Disk884Mini,
     }
 
     /// <summary>

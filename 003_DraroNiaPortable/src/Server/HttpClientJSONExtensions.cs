@@ -76,8 +76,8 @@ namespace DraroNia.Portable.Server
         }
 
         /// <summary>
-        /// The answer's text; 401 is UNAUTHENTICATED_CLIENT, another error status or a failed
-        /// connection gives the answer's message.
+        /// The answer's text. A failure gives the answer's message with a code: 401 is
+        /// UNAUTHENTICATED_CLIENT, another refusal FunctionArgRejected, no answer IOError.
         /// </summary>
         private static async Task<Fallible<string>> SendAsync(HttpRequestMessage request, CancellationToken cancel)
         {
@@ -95,12 +95,12 @@ namespace DraroNia.Portable.Server
                     var message = ErrorMessage(text) ?? response.ReasonPhrase;
                     return response.StatusCode == HttpStatusCode.Unauthorized
                         ? FallibleExtensions.Failure<string>(message, ErrorCode.UNAUTHENTICATED_CLIENT)
-                        : FallibleExtensions.Failure<string>(message);
+                        : FallibleExtensions.Failure<string>(message, ErrorCode.FunctionArgRejected);
                 }
             }
             catch (HttpRequestException e)
             {
-                return FallibleExtensions.Failure<string>(e.InnerException?.Message ?? e.Message);
+                return FallibleExtensions.Failure<string>(e.InnerException?.Message ?? e.Message, ErrorCode.IOError);
             }
         }
 
