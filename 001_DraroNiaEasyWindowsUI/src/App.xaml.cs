@@ -35,6 +35,7 @@ namespace DraroNia.Easy.Windows.UI {
             var settings = global::DraroNia.Easy.Windows.Properties.Settings.Default;
             HttpClientExtensions.BaseAddress = new Uri(settings.ServerAddress);
             HttpClientExtensions.UserAgent = NativeMethods.GetUserAgent();
+            UpdateStateExtensions.Scheme = settings.UpdateScheme;
             UpdateStateExtensions.Server = settings.UpdateServer;
             UpdateStateExtensions.Port = settings.UpdatePort;
 

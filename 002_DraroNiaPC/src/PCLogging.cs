@@ -109,9 +109,16 @@ namespace DraroNia.PC
 
 				if (DateTime.TryParseExact(logname, "yyyyMMdd-HHmmss", null, DateTimeStyles.None, out DateTime logdate))
 				{
-					if (DateTime.Now.Subtract(logdate).TotalDays >= 7 || CompressFile(logfile))
+					try
 					{
-						File.Delete(logfile);
+						if (DateTime.Now.Subtract(logdate).TotalDays >= 7 || CompressFile(logfile))
+						{
+							File.Delete(logfile);
+						}
+					}
+					catch (IOException)
+					{
+						// Another instance still writes this log: it is left for a later start.
 					}
 				}
 			}

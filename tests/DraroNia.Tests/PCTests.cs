@@ -8,7 +8,9 @@ using DraroNia.PC;
 using DraroNia.PC.Native;
 using DraroNia.PC.ToolUpdate;
 using DraroNia.Portable.Log;
+using DraroNia.Portable.Serial.Connections;
 using Xunit;
+using PCSerialPort = DraroNia.PC.Serial.AppDomain.PCSerialPort;
 using SerialController = DraroNia.PC.Serial.AppDomain.SerialController;
 
 namespace DraroNia.Tests
@@ -70,6 +72,13 @@ namespace DraroNia.Tests
 
             var read = await SerialController.ReadAsync(port, new byte[4], 0, 4, CancellationToken.None);
             Assert.True(read.IsFailure);
+            var write = await SerialController.WriteAsync(port, new byte[1], 0, 1, CancellationToken.None, false);
+            Assert.True(write.IsFailure);
+
+            // The tool's connection passes the failures on, rather than a success or 0 bytes read.
+            var connection = new PCSerialPort(port, "", DeviceType.Disk884);
+            Assert.True((await connection.WriteAsync(new byte[1], 0, 1, CancellationToken.None, false)).IsFailure);
+            Assert.True((await connection.ReadAsync(new byte[4], 0, 4, CancellationToken.None, false)).IsFailure);
             Assert.Contains(AppDomain.CurrentDomain.GetAssemblies(), a => a.GetName().Name == "DraroNia.PC");
         }
     }

@@ -46,6 +46,7 @@ namespace DraroNia.Tests
             process.BeginOutputReadLine();
 
             HttpClientExtensions.BaseAddress = new Uri(string.Format("http://127.0.0.1:{0}/", port));
+            UpdateStateExtensions.Scheme = "http";
             UpdateStateExtensions.Server = "127.0.0.1";
             UpdateStateExtensions.Port = port;
             CultureInfo.DefaultThreadCurrentCulture = CultureInfo.DefaultThreadCurrentUICulture = new CultureInfo("en");

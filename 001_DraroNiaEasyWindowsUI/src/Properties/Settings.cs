@@ -20,6 +20,10 @@ namespace DraroNia.Easy.Windows.Properties {
         public string ServerAddress => (string) this["ServerAddress"];
 
         [ApplicationScopedSetting]
+        [DefaultSettingValue("http")]
+        public string UpdateScheme => (string) this["UpdateScheme"];
+
+        [ApplicationScopedSetting]
         [DefaultSettingValue("127.0.0.1")]
         public string UpdateServer => (string) this["UpdateServer"];
 

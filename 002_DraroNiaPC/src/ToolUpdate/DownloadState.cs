@@ -35,7 +35,7 @@ namespace DraroNia.PC.ToolUpdate
 			var result = await UpdateStateExtensions.UpdateGetRoundtrip(downloadUrl);
 			return await result.Case(async (error, codes) =>
 			{
-				await UpdateStateExtensions.UpdateGetRoundtrip(string.Format(errorUrl, error));
+				await UpdateStateExtensions.UpdateGetRoundtrip(string.Format(errorUrl, Uri.EscapeDataString(error)));
 				return new Fallible<IUpdateState>(error, codes);
 			}, content => Task.FromResult<Fallible<IUpdateState>>(new DownloadSuccessState(requestId, content)));
 		}

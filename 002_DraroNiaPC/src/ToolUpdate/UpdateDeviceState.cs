@@ -163,8 +163,7 @@ namespace DraroNia.PC.ToolUpdate {
 			if(port == null || port.Type != DeviceType.KeyME) {
 				return false;
 			}
-			await port.WriteMessageRetryAsync(token, new PK(), 5, true);
-			return true;
+			return !(await port.WriteMessageRetryAsync(token, new PK(), 5, true)).IsFailure;
 		}
 
 		private static async Task<string> ExtractToTempFile(ZipArchiveEntry entry) {
@@ -194,7 +193,7 @@ namespace DraroNia.PC.ToolUpdate {
 			try {
 				var destpath = Path.Combine(destinationDirectory, Path.GetFileName(source));
 				Logger.D(LogTag.ToolUpdate, "Opened destination: {0}", destpath);
-				await Task.Run(() => File.Copy(source, destpath));
+				await Task.Run(() => File.Copy(source, destpath, true));
 				Logger.D(LogTag.ToolUpdate, "Written");
 				token.ThrowIfCancellationRequested();
 			} finally {

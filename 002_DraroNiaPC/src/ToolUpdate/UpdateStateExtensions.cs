@@ -14,10 +14,15 @@ namespace DraroNia.PC.ToolUpdate
 {
     public static class UpdateStateExtensions
     {
+        /// <summary>
+        /// The update archive is fetched over HTTPS, unless the app's settings name another scheme
+        /// (the stand-in server on this computer serves plain HTTP).
+        /// </summary>
+        public static string Scheme { get; set; } = Uri.UriSchemeHttps;
         public static string Server { get; set; } = "updates.example";
-        public static int Port { get; set; } = 80;
+        public static int Port { get; set; } = 443;
 
-        private static string Url { get { return string.Format("http://{0}:{1}/", Server, Port); } }
+        private static string Url { get { return string.Format("{0}://{1}:{2}/", Scheme, Server, Port); } }
 
         public static async Task<Fallible<byte[]>> UpdateGetRoundtrip(this string url)
         {

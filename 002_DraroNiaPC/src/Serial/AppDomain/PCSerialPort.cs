@@ -45,9 +45,8 @@ namespace DraroNia.PC.Serial.AppDomain
 
     public override async Task<Fallible<Unit>> WriteAsync(Byte[] buffer, Int32 offset, Int32 count, CancellationToken token, Boolean log)
     {
-      // The write result is awaited but not inspected; this method always reports success.
-      await SerialController.WriteAsync(Port, buffer, offset, count, token, log);
-      return Unit.Instance.Success();
+      return (await SerialController.WriteAsync(Port, buffer, offset, count, token, log))
+        .Select(_ => Unit.Instance);
     }
 
     protected override Task<Fallible<Unit>> OnFlushAsync()
@@ -57,9 +56,7 @@ namespace DraroNia.PC.Serial.AppDomain
 
     public override async Task<Fallible<Int32>> ReadAsync(Byte[] buffer, Int32 offset, Int32 count, CancellationToken token, Boolean log)
     {
-      // A failed read is reported as 0 bytes read, not as an error.
-      return (await SerialController.ReadAsync(Port, buffer, offset, count, token))
-        .OrElse(() => 0);
+      return await SerialController.ReadAsync(Port, buffer, offset, count, token);
     }
 
     protected override Task<Fallible<Unit>> OnCloseAsync()

@@ -122,7 +122,7 @@ namespace DraroNia.PC.Serial.SerialDomain
           .Select(port => new Tuple<PCSerialPort, Fallible<Unit>>(port,
                                                                   port.Write(buffer, offset,
                                                                              count, token)))
-          .Select(_ => 0.Success<Int32>())
+          .Select(written => written.Item2.Select(_ => 0))
           .CrossDomain();
       }
     }
@@ -146,7 +146,7 @@ namespace DraroNia.PC.Serial.SerialDomain
       lock (backLock)
       {
         return GetPort(portName)
-          .WhereAction(port => !port.IsOpen, port => port.Flush())
+          .WhereAction(port => port.IsOpen, port => port.Flush())
           .Select(_ => 0)
           .CrossDomain();
       }
