@@ -42,11 +42,14 @@ namespace DraroNia.Easy.Windows.UI.Controls {
         private void IsIndeterminatePropertyChanged(bool value) {
             if (progress == null) return;
             progress.IsIndeterminate = value;
-            // Only the switch to true starts an animation. Each such switch starts another thread.
+            // Only the switch to true starts an animation, on one thread per control: while not
+            // indeterminate it idles, and a later switch to true moves the same indicator again.
             if (!value) return;
             Value = 20;
+            if (scroller != null && scroller.IsAlive) return;
             // The thread holds only a weak reference, so it never keeps the control alive.
-            new Thread(() => ScrollBar(new WeakReference<FlatProgressBar>(this))).Start();
+            scroller = new Thread(() => ScrollBar(new WeakReference<FlatProgressBar>(this))) { IsBackground = true };
+            scroller.Start();
         }
 
         private static void IsIndeterminatePropertyChanged(DependencyObject d, DependencyPropertyChangedEventArgs e) {
@@ -55,6 +58,8 @@ namespace DraroNia.Easy.Windows.UI.Controls {
             var newValue = (bool) e.NewValue;
             bar.IsIndeterminatePropertyChanged(newValue);
         }
+
+        private Thread scroller;
 
         public bool IsIndeterminate {
             get { return (bool) GetValue(IsIndeterminateProperty); }

@@ -9,13 +9,13 @@ namespace DraroNia.Easy.Windows.UI.Controls {
         public string Name { get; private set; }
 
         /// <summary>
-        /// Name is looked up in States by the nation code. If the lookup throws, the raw code is
-        /// shown instead.
+        /// Name is looked up in States by the nation code. If the code has no entry or the lookup
+        /// throws, the raw code is shown instead.
         /// </summary>
         public Nation(string nation) {
             Value = nation;
             try {
-                Name = States.ResourceManager.GetString(nation);
+                Name = States.ResourceManager.GetString(nation) ?? Value;
             } catch (Exception e) {
                 Logger.E(LogTag.Resources, e);
                 Name = Value;

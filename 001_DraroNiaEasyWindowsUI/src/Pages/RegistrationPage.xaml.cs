@@ -46,6 +46,15 @@ namespace DraroNia.Easy.Windows.UI.Pages
             }));
         }
 
+        /// <summary>
+        /// Leaving the page ends the sign-up, however it is left: closing the window no longer clears
+        /// the token.
+        /// </summary>
+        private void Page_Unloaded(object sender, RoutedEventArgs e)
+        {
+            App.Current.OnMainWindow(parent => parent.Closing -= OnParentClosing);
+        }
+
         private static void OnParentClosing(object sender, EventArgs e)
         {
             TokenUtils.Clear();

@@ -120,7 +120,7 @@ namespace DraroNia.Easy.Windows.UI.Pages {
                     return;
                 }
                 // Drives are updated one after another, and each drive's exceptions are caught
-                // here so the remaining drives are still tried.
+                // here so the remaining drives are still tried; a cancellation ends the run.
                 foreach (var root in roots) {
                     try {
                         var serial = NativeSerialMethods.GetSerialNumber(root.RootDirectory);
@@ -136,14 +136,15 @@ namespace DraroNia.Easy.Windows.UI.Pages {
                         await updateTask;
                     } catch (IOException ex) {
                         Logger.D(LogTag.APP, ex);
-                    } catch (Exception ex) {
+                    } catch (Exception ex) when (!(ex is OperationCanceledException)) {
                         Logger.D(LogTag.APP, ex);
                         // Shows the error status at 0%.
                         ControllerStatusUpdate(this, new StatusUpdateEventArgs(UpdateStatus.Error, 0));
                     }
                 }
-            } catch (TaskCanceledException) {
+            } catch (OperationCanceledException) {
                 Logger.D(LogTag.APP, "Task canceled. 'ts ok");
+                failed = true;
             } catch (Exception ex) {
                 Logger.E(LogTag.APP, ex);
             } finally {

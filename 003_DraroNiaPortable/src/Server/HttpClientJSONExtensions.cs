@@ -102,6 +102,11 @@ namespace DraroNia.Portable.Server
             {
                 return FallibleExtensions.Failure<string>(e.InnerException?.Message ?? e.Message, ErrorCode.IOError);
             }
+            catch (TaskCanceledException e) when (!cancel.IsCancellationRequested)
+            {
+                // The client's time-out: no answer came.
+                return FallibleExtensions.Failure<string>(e.Message, ErrorCode.IOError);
+            }
         }
 
         private static string ErrorMessage(string text)
