@@ -71,11 +71,11 @@ namespace DraroNia.Easy.Windows.UI.Controls
         /// </summary>
         void NavigateTo<T>(object sender, bool logout = false) where T : CrossPage, new()
         {
-            Logger.G("preamble", "NavigateTo", "X:\\draronia - Copia\\DraroNia\\DraroNia.Easy.Windows\\UI\\Controls\\RightMenu.xaml.cs");
+            Logger.G("preamble");
             App.Current.OnMainWindow(parent =>
             {
                 if (parent == null) return;
-                var t = parent.Navigate<T>("NavigateTo", "X:\\draronia - Copia\\DraroNia\\DraroNia.Easy.Windows\\UI\\Controls\\RightMenu.xaml.cs", 60);
+                var t = parent.Navigate<T>();
                 if (t == null)
                     return;
                 MainPage.SetProgress(parent, System.Windows.Shell.TaskbarItemProgressState.None);
@@ -102,7 +102,7 @@ namespace DraroNia.Easy.Windows.UI.Controls
                     Portable.Server.HttpClientExtensions.ClearCookies();
                 }
             });
-            Logger.G("run", "NavigateTo", "X:\\draronia - Copia\\DraroNia\\DraroNia.Easy.Windows\\UI\\Controls\\RightMenu.xaml.cs");
+            Logger.G("run");
         }
 
 
@@ -172,7 +172,7 @@ namespace DraroNia.Easy.Windows.UI.Controls
         /// </summary>
         public void Reset()
         {
-            Logger.G("preamble", "Reset", "X:\\draronia - Copia\\DraroNia\\DraroNia.Easy.Windows\\UI\\Controls\\RightMenu.xaml.cs");
+            Logger.G("preamble");
             App.Current.OnMainWindow(parent =>
             {
                 MainPage.SetProgress(parent, System.Windows.Shell.TaskbarItemProgressState.None);
@@ -182,7 +182,7 @@ namespace DraroNia.Easy.Windows.UI.Controls
                 }
                 mainLabel.Foreground = GrayBrush;
             });
-            Logger.G("run", "Reset", "X:\\draronia - Copia\\DraroNia\\DraroNia.Easy.Windows\\UI\\Controls\\RightMenu.xaml.cs");
+            Logger.G("run");
         }
     }
 }
