@@ -26,8 +26,8 @@ namespace DraroNia.PC
 
 			try
 			{
-				byte[] utf16chars = ProtectedData.Unprotect(bytes, null, DataProtectionScope.CurrentUser);
-				string token = Encoding.UTF8.GetString(utf16chars).Trim();
+				byte[] tokenBytes = ProtectedData.Unprotect(bytes, null, DataProtectionScope.CurrentUser);
+				string token = Encoding.UTF8.GetString(tokenBytes).Trim();
 
 				return string.IsNullOrWhiteSpace(token) ? FallibleExtensions.Failure<string>("Null or whitespace token") : FallibleExtensions.Success(token);
 			}

@@ -98,13 +98,13 @@ namespace DraroNia.Easy.Windows.UI.Controls {
         /// so at least 0.9 s.
         /// </summary>
         private static void Tick(FlatProgressBar bar, ref bool direction) {
-            var icator = bar.progress.Template.FindName("Indicator", bar.progress) as Rectangle;
+            var indicator = bar.progress.Template.FindName("Indicator", bar.progress) as Rectangle;
             // While not indeterminate, or with zero or NaN width, the tick does nothing and the
             // thread keeps running.
-            if (!bar.IsIndeterminate || icator == null || Double.IsNaN(bar.ActualWidth) || Math.Abs(bar.ActualWidth) < 5e-323) return;
-            icator.Width = icator.ActualHeight;
-            icator.HorizontalAlignment = HorizontalAlignment.Left;
-            var margin = icator.Margin;
+            if (!bar.IsIndeterminate || indicator == null || Double.IsNaN(bar.ActualWidth) || Math.Abs(bar.ActualWidth) < 5e-323) return;
+            indicator.Width = indicator.ActualHeight;
+            indicator.HorizontalAlignment = HorizontalAlignment.Left;
+            var margin = indicator.Margin;
             if (Double.IsNaN(margin.Left)) margin.Left = 0;
             margin.Left += direction ? 0.5 : -0.5;
             // The direction is flipped here and flipped back below unless an edge was hit, so it
@@ -112,15 +112,15 @@ namespace DraroNia.Easy.Windows.UI.Controls {
             direction = !direction;
             if (margin.Left <= 0) {
                 margin.Left = 0;
-            } else if (margin.Left + icator.Width >= bar.ActualWidth) {
-                margin.Left = bar.ActualWidth - icator.Width;
+            } else if (margin.Left + indicator.Width >= bar.ActualWidth) {
+                margin.Left = bar.ActualWidth - indicator.Width;
             } else {
                 direction = !direction;
             }
             margin.Right = 0;
             // A NaN margin is never assigned.
             if (Double.IsNaN(margin.Left)) return;
-            icator.Margin = margin;
+            indicator.Margin = margin;
         }
     }
 }

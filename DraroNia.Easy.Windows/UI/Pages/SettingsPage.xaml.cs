@@ -63,18 +63,18 @@ namespace DraroNia.Easy.Windows.UI.Pages {
         public bool Updating { get; private set; }
         public bool Closing { private get; set; }
 
-        private void CountriesCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+        private void LanguagesCombo_SelectionChanged(object sender, SelectionChangedEventArgs e) {
             // Only a single new selection is handled; clearing the selection is ignored.
             if (e.AddedItems.Count != 1) return;
-            var culture = e.AddedItems[0] as Language;
-            if (culture == null) return;
-            App.Current.OnMainWindow(window => SetCulture(culture, window));
+            var language = e.AddedItems[0] as Language;
+            if (language == null) return;
+            App.Current.OnMainWindow(window => SetCulture(language, window));
 
             // Fire & forget update on server
             TokenUtils.Retrieve().Select(token => {
                 // The resulting task is not awaited, so the UI never waits on or sees the outcome
                 // of this post.
-                var lang = culture.CultureString;
+                var lang = language.CultureString;
                 var body = new JObject {{"lang", lang}};
                 return HttpClientJSONExtensions.PostJSONRoundtrip("users/myprofile", body, lang,
                     CancellationToken.None, token, true);
@@ -124,10 +124,10 @@ namespace DraroNia.Easy.Windows.UI.Pages {
                 foreach (var root in roots) {
                     try {
                         var serial = NativeSerialMethods.GetSerialNumber(root.RootDirectory);
-                        // The volume label alone decides the double-buffering mode passed to the
-                        // controller.
-                        var useDoubleBuffering = root.VolumeLabel == "Mini_884";
-                        var controller = new UpdateController(serial, useDoubleBuffering);
+                        // The volume label alone tells the controller whether the tool is an
+                        // 884 Mini.
+                        var isMini = root.VolumeLabel == "Mini_884";
+                        var controller = new UpdateController(serial, isMini);
                         controller.StatusUpdate += ControllerStatusUpdate;
                         controller.Failure += controller_Failure;
                         // Kept so Join can wait on it; with several drives this holds the most
