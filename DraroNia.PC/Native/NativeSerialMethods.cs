@@ -53,7 +53,7 @@ namespace DraroNia.PC.Native
                         var fileText = File.ReadAllText(idFilePath);
                         var match = regex.Match(fileText);
                         if (match.Success) return match.Groups[1].ToString();
-                        Logger.D(LogTag.Native, unit + "ULTEGRA.ID contains " + fileText.ToChromaticString());
+                        Logger.D(LogTag.Native, unit + "ULTEGRA.ID contains " + fileText.ToLiteralString());
                     }
                     else Logger.D(LogTag.Native, unit + "ULTEGRA.ID does not exist");
                 }

@@ -50,7 +50,7 @@ namespace DraroNia.PC.ToolUpdate {
 					}
 				} catch(InvalidDataException) {
 					var res = Encoding.UTF8.GetString(stream);
-					Logger.D(LogTag.ToolUpdate, "Not a ZIP: {0}", res.ToChromaticString());
+					Logger.D(LogTag.ToolUpdate, "Not a ZIP: {0}", res.ToLiteralString());
 					if(ErrorRegex.IsMatch(res)) {
 						var match = ErrorRegex.Match(res);
 						if(match.Groups.Count >= 2) {
@@ -63,13 +63,13 @@ namespace DraroNia.PC.ToolUpdate {
 						} else {
 							failure = Tuple.Create(
 								ErrorCode.FunctionArgRejected,
-								string.Format("Invalid data: {0}", res.ToChromaticString())
+								string.Format("Invalid data: {0}", res.ToLiteralString())
 							);
 						}
 					} else {
 						failure = Tuple.Create(
 							ErrorCode.FunctionArgRejected,
-							string.Format("Invalid data: {0}", res.ToChromaticString())
+							string.Format("Invalid data: {0}", res.ToLiteralString())
 						);
 					}
 				}

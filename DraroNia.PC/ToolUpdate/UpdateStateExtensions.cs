@@ -37,7 +37,7 @@ namespace DraroNia.PC.ToolUpdate
                     var resultString = Encoding.UTF8.GetString(returnval);
 
                     Logger.I(LogTag.Update, "Got a result");
-                    Logger.D(LogTag.Update, "Result: {0}", Cut(resultString).ToChromaticString());
+                    Logger.D(LogTag.Update, "Result: {0}", Cut(resultString).ToLiteralString());
 
                     return result.IsSuccessStatusCode ? returnval.Success() : resultString;
                 }
@@ -72,7 +72,7 @@ namespace DraroNia.PC.ToolUpdate
                     var returnval = await result.Content.ReadAsStringAsync();
 
                     Logger.I(LogTag.Update, "Got a result");
-                    Logger.D(LogTag.Update, "Result: {0}", Cut(returnval).ToChromaticString());
+                    Logger.D(LogTag.Update, "Result: {0}", Cut(returnval).ToLiteralString());
 
                     return result.IsSuccessStatusCode ? returnval.Success() : returnval.Failure();
                 }

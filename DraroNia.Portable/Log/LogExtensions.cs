@@ -65,9 +65,9 @@ namespace DraroNia.Portable.Log
         }
 
         /// <summary>
-        /// A value as JSON, so strings show their quotes and control characters.
+        /// A value written as a JSON literal, so strings show their quotes and control characters.
         /// </summary>
-        public static string ToChromaticString<T>(this T value) => Newtonsoft.Json.JsonConvert.SerializeObject(value);
+        public static string ToLiteralString<T>(this T value) => Newtonsoft.Json.JsonConvert.SerializeObject(value);
 
         public static string ToStringEnum<T>(this T? value) where T : struct => value.HasValue ? value.Value.ToString() : "none";
     }

@@ -385,7 +385,7 @@ namespace DraroNia.Easy.Windows.UI.Pages
         {
             if (user == null) throw new ArgumentNullException(nameof(user));
 
-            Logger.D(LogTag.Pages, "Profile is {0}", user.ToChromaticString());
+            Logger.D(LogTag.Pages, "Profile is {0}", user.ToLiteralString());
 
             // Null flags become false before the clone, so these defaults never count as pending
             // changes.
@@ -411,7 +411,7 @@ namespace DraroNia.Easy.Windows.UI.Pages
             // HasPendingChanges.
             SavedUser = user.Clone();
 
-            Logger.D(LogTag.Pages, "Cloned profile is {0}", SavedUser.ToChromaticString());
+            Logger.D(LogTag.Pages, "Cloned profile is {0}", SavedUser.ToLiteralString());
 
             // Every password row is hidden after a load. SetEditable shows them again according to
             // formKind.
