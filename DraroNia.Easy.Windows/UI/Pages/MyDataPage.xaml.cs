@@ -197,7 +197,7 @@ namespace DraroNia.Easy.Windows.UI.Pages
         {
             // Only new forms require both password fields. Other forms check the length only when
             // a password is typed.
-            if (formKind == FormKind.New && (!CheckField(User.Password) || !CheckField(confirmPasswordLabel.Text)))
+            if (formKind == FormKind.Register && (!CheckField(User.Password) || !CheckField(confirmPasswordLabel.Text)))
             {
                 return false;
             }
@@ -308,8 +308,8 @@ namespace DraroNia.Easy.Windows.UI.Pages
 
                 switch (formKind)
                 {
-                    // New forms skip the server fetch entirely.
-                    case FormKind.New:
+                    // Register forms skip the server fetch entirely.
+                    case FormKind.Register:
                         passwordLabelLabel.Text = new StarConverter().Convert(Portable.Properties.Loc.Password, null, 1, null) as string;
                         break;
 
@@ -362,7 +362,7 @@ namespace DraroNia.Easy.Windows.UI.Pages
                     t.UpdateTarget();
                 }
 
-                // For forms other than New, this pairs with the toggle made before the fetch.
+                // For forms other than Register, this pairs with the toggle made before the fetch.
                 ToggleButtonContent(editButton);
 
                 // NotSet stays read-only until Edit is pressed.

@@ -8,8 +8,6 @@ namespace DraroNia.Portable.UI.Model
     {
         NotSet,
         Register,
-        // The same form as Register, under the name the profile page reads.
-        New = Register,
         Edit,
         Registered,
     }
