@@ -62,8 +62,8 @@ namespace DraroNia.PC
 			}
 
 			MessageBox = messageBox;
-			DraroNia.Portable.Log.Logger.Logging += Logger_Logging;
-			DraroNia.Portable.Log.Logger.UserLogging += Logger_UserLogging;
+			Logger.Logging += Logger_Logging;
+			Logger.UserLogging += Logger_UserLogging;
 			AppDomain.CurrentDomain.UnhandledException += CurrentDomainUnhandledException(serial);
 		}
 
@@ -243,7 +243,7 @@ namespace DraroNia.PC
 			{
 				using (var fs = File.Open(FilenameLight, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
 				{
-					using (var sr = new System.IO.StreamReader(fs))
+					using (var sr = new StreamReader(fs))
 					{
 						while (!sr.EndOfStream)
 						{
@@ -263,7 +263,7 @@ namespace DraroNia.PC
 		{
 			while (true)
 			{
-				System.Threading.Thread.Sleep(10);
+				Thread.Sleep(10);
 
 				try
 				{

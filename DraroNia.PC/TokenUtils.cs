@@ -33,7 +33,7 @@ namespace DraroNia.PC
 			}
 			catch (CryptographicException e)
 			{
-				DraroNia.Portable.Log.Logger.E(LogTag.Exception, e);
+				Logger.E(LogTag.Exception, e);
 				return FallibleExtensions.Failure<string>("Cryptographic exception");
 			}
 		}

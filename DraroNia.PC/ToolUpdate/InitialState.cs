@@ -58,11 +58,9 @@ namespace DraroNia.PC.ToolUpdate
 
 		private static long GetEpochTime()
 		{
-			var now = DateTime.Now;
+			var nowUtc = DateTime.Now.ToUniversalTime();
 
-			var nowUtc = now.ToUniversalTime();
-
-			return (nowUtc.Ticks - 621355968000000000L) / 10000000L;
+			return (nowUtc.Ticks - 621355968000000000L) / TimeSpan.TicksPerSecond;
 		}
 	}
 }

@@ -21,12 +21,12 @@ namespace DraroNia.PC.ToolUpdate
 		{
 			for (IUpdateState state = InitialState.Instance; state != null;)
 			{
-				DraroNia.Portable.Log.Logger.D(LogTag.Update, "UpdateState: {0}", state.GetType());
+				Logger.D(LogTag.Update, "UpdateState: {0}", state.GetType());
 
 				state = await (await state.Run(this, token))
 									.Case(async (error, codes) =>
 									{
-										await DraroNia.Portable.Log.Logger.E(LogTag.Update, codes, error);
+										await Logger.E(LogTag.Update, codes, error);
 										return InitialState.Instance;
 									}, Task.FromResult);
 			}
@@ -36,7 +36,7 @@ namespace DraroNia.PC.ToolUpdate
 		{
 			var percent = maybePercent ?? ((int)status);
 
-			DraroNia.Portable.Log.Logger.I(LogTag.Update, "Update status: {0} {1}", status, percent);
+			Logger.I(LogTag.Update, "Update status: {0} {1}", status, percent);
 
 			var statusUpdate = StatusUpdate;
 
@@ -50,7 +50,7 @@ namespace DraroNia.PC.ToolUpdate
 
 		public async Task Fail(ErrorCode code, string format = null, params object[] args)
 		{
-			await DraroNia.Portable.Log.Logger.E(LogTag.Update, code, format, args);
+			await Logger.E(LogTag.Update, code, format, args);
 			var failure = Failure;
 			if (failure != null)
 			{

@@ -61,10 +61,9 @@ namespace DraroNia.Easy.Windows.UI.Controls
         void UserControl_MouseUp(object sender, MouseButtonEventArgs e)
         {
             pressed = !pressed;
-            Style s;
             // The style is swapped back to the gray "RoundPressed" bars, or to the white ones, so
             // the icon matches the toggle.
-            secondRectangle.Style = thirdRectangle.Style = firstRectangle.Style = s = (Style)Resources[pressed ? "RoundPressed" : "Round"];
+            secondRectangle.Style = thirdRectangle.Style = firstRectangle.Style = (Style)Resources[pressed ? "RoundPressed" : "Round"];
             SetBackground();
         }
 
@@ -81,8 +80,7 @@ namespace DraroNia.Easy.Windows.UI.Controls
         public void ResetStatus()
         {
             pressed = inverted = false;
-            Style s;
-            secondRectangle.Style = thirdRectangle.Style = firstRectangle.Style = s = (Style)Resources["Round"];
+            secondRectangle.Style = thirdRectangle.Style = firstRectangle.Style = (Style)Resources["Round"];
             SetBackground();
         }
 

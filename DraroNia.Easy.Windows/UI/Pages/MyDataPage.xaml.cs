@@ -295,7 +295,7 @@ namespace DraroNia.Easy.Windows.UI.Pages
 
         async Task InnerLoaded()
         {
-            await (WithProgress(async () =>
+            await WithProgress(async () =>
             {
                 if (!VersionInfo.IsDebug)
                 {
@@ -370,7 +370,7 @@ namespace DraroNia.Easy.Windows.UI.Pages
                 {
                     SetEditable();
                 }
-            }));
+            });
         }
 
         protected override ContentControl EditButton => editButton;

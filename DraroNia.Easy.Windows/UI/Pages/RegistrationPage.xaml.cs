@@ -39,11 +39,11 @@ namespace DraroNia.Easy.Windows.UI.Pages
             // The privacy consent starts unchecked, so the user has to tick it.
             dataPage.User.Privacy = false;
 
-            App.Current.OnMainWindow((parent => {
+            App.Current.OnMainWindow(parent => {
                 // Leaving sign-up by Back or closing the window clears the stored token.
                 parent.PreviewBackClick += (s, ev) => TokenUtils.Clear();
                 parent.Closing += OnParentClosing;
-            }));
+            });
         }
 
         /// <summary>
@@ -90,7 +90,7 @@ namespace DraroNia.Easy.Windows.UI.Pages
                 var result = 
                     await TokenUtils.Retrieve()
                         .SelectMany(
-                            token => $"users/myprofile".PostJSONRoundtrip(
+                            token => "users/myprofile".PostJSONRoundtrip(
                                 e.User.ToJObject(), Lang, CancellationToken.None, token)
                          , (token, success) => Unit.Instance)
                     .ConfigureAwait(true);
@@ -133,14 +133,14 @@ namespace DraroNia.Easy.Windows.UI.Pages
 
                     // Register, then fetch the token string, parse it, and store it; Unit is
                     // returned after Store runs.
-                    return $"auth/local/register".PostJSONRoundtrip(user.ToJObject(), Lang)
-                        .SelectMany(success => $"users/token".GetRoundtrip(Lang), (success, tokenString) => new { success, tokenString })
+                    return "auth/local/register".PostJSONRoundtrip(user.ToJObject(), Lang)
+                        .SelectMany(success => "users/token".GetRoundtrip(Lang), (success, tokenString) => new { success, tokenString })
                         .SelectMany(a => a.tokenString.TryGetToken(), (a, token) => Unit.Instance.InjectCode(() => TokenUtils.Store(token)));
                 case FormKind.Edit:
                     // Edit does not issue a new token; it uses the stored one.
                     return TokenUtils.Retrieve()
                         .SelectMany(
-                            token => $"users/myprofile".PostJSONRoundtrip(
+                            token => "users/myprofile".PostJSONRoundtrip(
                                 user.ToJObject(), Lang, CancellationToken.None, token)
                          , (token, success) => Unit.Instance);
                 default:
@@ -152,6 +152,6 @@ namespace DraroNia.Easy.Windows.UI.Pages
         /// <summary>
         /// This is false once Content is cleared or holds anything other than a ProfilePage.
         /// </summary>
-        public bool HasPendingChanges => Content is ProfilePage && ((ProfilePage)Content).HasPendingChanges;
+        public bool HasPendingChanges => Content is ProfilePage page && page.HasPendingChanges;
     }
 }

@@ -174,8 +174,9 @@ namespace DraroNia.Easy.Windows.UI.Pages {
 
         private IEnumerable<DriveInfo> TryGetDeviceRoot() {
             return from drive in DriveInfo.GetDrives()
-                   select new { Drive = drive, Result = TryInspectDrive(drive) } into f where f.Result != null
-                   select f.Result;
+                   let result = TryInspectDrive(drive)
+                   where result != null
+                   select result;
         }
 
         /// <summary>

@@ -103,7 +103,7 @@ namespace DraroNia.PC.Serial.AppDomain
 
         public static Fallible<int> GetReadTimeout(string portName)
         {
-            return CrossDomain<int>(c => c.GetReadTimeout(portName));
+            return CrossDomain(c => c.GetReadTimeout(portName));
         }
 
         public static void SetReadTimeout(string portName, int value)

@@ -94,7 +94,7 @@ namespace DraroNia.PC.Serial.SerialDomain
             token.ThrowIfCancellationRequested();
             port.BaseStream.Write(buffer, offset, count);
             token.ThrowIfCancellationRequested();
-            return Unit.Instance.Success<Unit>();
+            return Unit.Instance.Success();
           }
           catch (TimeoutException)
           {
@@ -130,7 +130,7 @@ namespace DraroNia.PC.Serial.SerialDomain
             token.ThrowIfCancellationRequested();
             var read = port.BaseStream.Read(buffer, offset, maxRead);
             token.ThrowIfCancellationRequested();
-            return read.Success<Int32>();
+            return read.Success();
           }
           catch (TimeoutException)
           {
@@ -141,7 +141,7 @@ namespace DraroNia.PC.Serial.SerialDomain
 
     private Fallible<Unit> CheckOpen()
     {
-      return IsOpen ? Unit.Instance.Success<Unit>() : Open();
+      return IsOpen ? Unit.Instance.Success() : Open();
     }
 
     public Fallible<Unit> Flush()

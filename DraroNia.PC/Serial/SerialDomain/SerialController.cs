@@ -119,10 +119,7 @@ namespace DraroNia.PC.Serial.SerialDomain
       lock (backLock)
       {
         return GetPort(portName)
-          .Select(port => new Tuple<PCSerialPort, Fallible<Unit>>(port,
-                                                                  port.Write(buffer, offset,
-                                                                             count, token)))
-          .Select(written => written.Item2.Select(_ => 0))
+          .Select(port => port.Write(buffer, offset, count, token).Select(_ => 0))
           .CrossDomain();
       }
     }
