@@ -8,8 +8,8 @@ namespace DraroNia.Portable.Messages
     public abstract class Message
     {
         /// <summary>
-        /// The command as it goes on the wire: its name in ASCII. The first commit does not hold
-        /// the tool's framing, so nothing is added to it.
+        /// The command as it goes on the wire: its name in ASCII. The tool's framing is not in the
+        /// sources, so nothing is added to it.
         /// </summary>
         public virtual byte[] ToBytes() => Encoding.ASCII.GetBytes(GetType().Name);
 
