@@ -26,11 +26,11 @@ namespace DraroNia.PC.ToolUpdate
 
 			controller.UpdateStatus(UpdateStatus.CollectingData);
 
-			var st = controller.Serial;
+			var serial = controller.Serial;
 
-			if (string.IsNullOrWhiteSpace(st))
+			if (string.IsNullOrWhiteSpace(serial))
 			{
-				await controller.Fail(ErrorCode.SerialNotRead, "Couldn't get serial number, got {0}", st);
+				await controller.Fail(ErrorCode.SerialNotRead, "Couldn't get serial number, got {0}", serial);
 				return FallibleExtensions.Success<IUpdateState>(null);
 			}
 

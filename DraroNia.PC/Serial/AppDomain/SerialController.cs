@@ -123,13 +123,13 @@ namespace DraroNia.PC.Serial.AppDomain
 
         public static Task<Fallible<int>> WriteAsync(string portName, byte[] buffer, int offset, int count, CancellationToken token, bool log)
         {
-            Task<Fallible<int>> out_ = CrossDomainAsync(
+            Task<Fallible<int>> result = CrossDomainAsync(
                 (c, source) => c.Write(portName, buffer, offset, count, source),
                 token
                 );
             if (log)
-                out_ = out_.Select(t => t.Trace(LogTag.Serial, "SerialController.Write"));
-            return out_;
+                result = result.Select(t => t.Trace(LogTag.Serial, "SerialController.Write"));
+            return result;
         }
 
         /// <summary>
